@@ -7,6 +7,12 @@ using UnityEngine;
 
 namespace HeimLifeTweaks
 {
+    /// <summary>Marks a placed chest as a hunting ground marker for one species.</summary>
+    public class HuntingGroundSpawner : MonoBehaviour
+    {
+        internal string Species;
+    }
+
     internal static class HuntingGrounds
     {
         internal const string DeerSpawnerPrefabName = "heim_hunting_deer_spawner";

@@ -2,11 +2,66 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using BepInEx;
+using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 
 namespace HeimLifeTweaks
 {
+    [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
+    public class HeimLifeTweaksPlugin : BaseUnityPlugin
+    {
+        internal const string PluginGuid = "HeimLifeTweaks";
+        internal const string PluginName = "HeimLifeTweaks";
+        internal const string PluginVersion = "1.0.0";
+
+        internal static HeimLifeTweaksPlugin Instance;
+        internal static ConfigEntry<bool> MasterEnabled;
+        internal static ConfigEntry<bool> NearbyStorageEnabled;
+        internal static ConfigEntry<bool> BuildFromChestsEnabled;
+        internal static ConfigEntry<bool> CraftFromChestsEnabled;
+        internal static ConfigEntry<bool> ShowHaveNeedCounts;
+        internal static ConfigEntry<float> StorageRadius;
+        internal static ConfigEntry<bool> AutoSortEnabled;
+        internal static ConfigEntry<KeyCode> AutoSortKey;
+        internal static ConfigEntry<bool> HuntingGroundsEnabled;
+        internal static ConfigEntry<float> HuntingSpawnInterval;
+        internal static ConfigEntry<float> HuntingPlayerRange;
+        internal static ConfigEntry<float> HuntingSpawnRadius;
+        internal static ConfigEntry<int> HuntingDeerCap;
+        internal static ConfigEntry<int> HuntingBoarCap;
+        internal static ConfigEntry<int> HuntingNeckCap;
+        internal static ConfigEntry<int> HuntingOtherCap;
+
+        private void Awake()
+        {
+            Instance = this;
+            MasterEnabled = Config.Bind("General", "Enabled", true, "Turns every feature of the mod on or off.");
+            NearbyStorageEnabled = Config.Bind("NearbyStorage", "Enabled", true, "Use chests near the player.");
+            BuildFromChestsEnabled = Config.Bind("NearbyStorage", "BuildFromChests", true, "Building counts and takes materials from nearby chests.");
+            CraftFromChestsEnabled = Config.Bind("NearbyStorage", "CraftFromChests", true, "Crafting counts and takes materials from nearby chests.");
+            ShowHaveNeedCounts = Config.Bind("NearbyStorage", "ShowHaveNeedCounts", true, "The requirement display counts nearby chests.");
+            StorageRadius = Config.Bind("NearbyStorage", "Radius", 20f, "How far chests are reached, in metres.");
+            AutoSortEnabled = Config.Bind("NearbyStorage", "AutoSort", true, "The auto sort key moves items into nearby chests that already hold them.");
+            AutoSortKey = Config.Bind("NearbyStorage", "AutoSortKey", KeyCode.F6, "The auto sort key.");
+            HuntingGroundsEnabled = Config.Bind("HuntingGrounds", "Enabled", true, "Adds the hunting ground spawner pieces to the hammer.");
+            HuntingSpawnInterval = Config.Bind("HuntingGrounds", "SpawnInterval", 60f, "Seconds between spawns of one marker (at least 5).");
+            HuntingPlayerRange = Config.Bind("HuntingGrounds", "PlayerRange", 80f, "A marker spawns only while the player is this close.");
+            HuntingSpawnRadius = Config.Bind("HuntingGrounds", "SpawnRadius", 25f, "Animals spawn and are counted within this radius of the marker.");
+            HuntingDeerCap = Config.Bind("HuntingGrounds", "DeerCap", 6, "Most deer near one marker.");
+            HuntingBoarCap = Config.Bind("HuntingGrounds", "BoarCap", 6, "Most boar near one marker.");
+            HuntingNeckCap = Config.Bind("HuntingGrounds", "NeckCap", 4, "Most necks near one marker.");
+            HuntingOtherCap = Config.Bind("HuntingGrounds", "OtherCap", 3, "Most creatures of any other species near one marker.");
+            new Harmony(PluginGuid).PatchAll();
+        }
+
+        private void Update()
+        {
+            HuntingGrounds.EnsureRegistered();
+            HuntingGrounds.Tick();
+        }
+    }
+
     /// <summary>
     /// Finds open-able chests near a point and counts, takes and sorts items across them together
     /// with the player's inventory. The depth counters below tell the patched game methods which
