@@ -745,4 +745,114 @@ namespace HeimLifeTweaks
             }
         }
     }
+
+    [HarmonyPatch(typeof(Player), "PlacePiece")]
+    internal static class NearbyStorageBuildActionContextPatch
+    {
+        private static void Prefix()
+        {
+            NearbyStorage.BuildActionDepth++;
+        }
+
+        private static Exception Finalizer(Exception __exception)
+        {
+            NearbyStorage.BuildActionDepth = Mathf.Max(0, NearbyStorage.BuildActionDepth - 1);
+            return __exception;
+        }
+    }
+
+    [HarmonyPatch]
+    internal static class NearbyStorageCraftCheckContextPatch
+    {
+        private static void Prefix()
+        {
+            NearbyStorage.CraftCheckDepth++;
+        }
+
+        private static Exception Finalizer(Exception __exception)
+        {
+            NearbyStorage.CraftCheckDepth = Mathf.Max(0, NearbyStorage.CraftCheckDepth - 1);
+            return __exception;
+        }
+
+        /// <summary>
+        /// Patches every HaveRequirements overload whose first parameter is a Recipe.
+        /// </summary>
+        private static IEnumerable<MethodBase> TargetMethods()
+        {
+            MethodInfo[] methods = typeof(Player).GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic);
+            for (int i = 0; i < methods.Length; i++)
+            {
+                if (methods[i].Name != "HaveRequirements") continue;
+                ParameterInfo[] parameters = methods[i].GetParameters();
+                if (parameters.Length > 0 && parameters[0].ParameterType == typeof(Recipe))
+                    yield return methods[i];
+            }
+        }
+    }
+
+    [HarmonyPatch(typeof(InventoryGui), "DoCrafting")]
+    internal static class NearbyStorageCraftActionContextPatch
+    {
+        /// <summary>
+        /// Moves what the selected recipe lacks from nearby chests into the player's inventory
+        /// before the game checks and consumes it.
+        /// </summary>
+        private static void Prefix(InventoryGui __instance)
+        {
+            NearbyStorage.CraftActionDepth++;
+            NearbyStorage.PullMissingCraftRequirementsToPlayer(__instance);
+        }
+
+        private static Exception Finalizer(Exception __exception)
+        {
+            NearbyStorage.CraftActionDepth = Mathf.Max(0, NearbyStorage.CraftActionDepth - 1);
+            return __exception;
+        }
+    }
+
+    [HarmonyPatch(typeof(InventoryGui), "SetupRequirement")]
+    internal static class NearbyStorageRequirementUiContextPatch
+    {
+        private static void Prefix()
+        {
+            NearbyStorage.RequirementUiDepth++;
+        }
+
+        private static Exception Finalizer(Exception __exception)
+        {
+            NearbyStorage.RequirementUiDepth = Mathf.Max(0, NearbyStorage.RequirementUiDepth - 1);
+            return __exception;
+        }
+    }
+
+    [HarmonyPatch(typeof(Inventory), "CountItems")]
+    internal static class NearbyStorageCountItemsPatch
+    {
+        /// <summary>
+        /// In a build, craft or display context, the local player's count includes nearby chests.
+        /// </summary>
+        private static void Postfix(Inventory __instance, string name, int quality, bool matchWorldLevel, ref int __result)
+        {
+            if (!NearbyStorage.ShouldAddNearbyCounts) return;
+            Player player = Player.m_localPlayer;
+            if (player == null || player.GetInventory() != __instance) return;
+            __result = NearbyStorage.CountAvailable(player, name, quality, matchWorldLevel);
+        }
+    }
+
+    [HarmonyPatch(typeof(Player), "ConsumeResources")]
+    internal static class NearbyStorageConsumeResourcesPatch
+    {
+        /// <summary>
+        /// Takes the requirements from the player and then nearby chests instead of the game's own
+        /// consumption, which is skipped.
+        /// </summary>
+        private static bool Prefix(Player __instance, Piece.Requirement[] requirements, int qualityLevel, int itemQuality, int multiplier)
+        {
+            if (!NearbyStorage.ShouldConsumeNearby) return true;
+            NearbyStorage.Consume(__instance, requirements, qualityLevel, itemQuality, multiplier);
+            return false;
+        }
+    }
 }
