@@ -59,6 +59,7 @@ namespace HeimLifeTweaks
         {
             HuntingGrounds.EnsureRegistered();
             HuntingGrounds.Tick();
+            if (Input.GetKeyDown(AutoSortKey.Value)) NearbyStorage.AutoSort(Player.m_localPlayer);
         }
     }
 
@@ -853,6 +854,23 @@ namespace HeimLifeTweaks
             if (!NearbyStorage.ShouldConsumeNearby) return true;
             NearbyStorage.Consume(__instance, requirements, qualityLevel, itemQuality, multiplier);
             return false;
+        }
+    }
+
+    [HarmonyPatch(typeof(Fireplace), "Interact")]
+    internal static class NearbyStorageFireplaceFuelPatch
+    {
+        /// <summary>
+        /// A player without the fuel item gets one unit from a nearby chest, which the game's
+        /// Interact then puts into the fire as usual.
+        /// </summary>
+        private static void Prefix(Fireplace __instance, Humanoid user)
+        {
+            Player player = user as Player;
+            if (player == null || __instance.m_fuelItem == null) return;
+            string fuel = __instance.m_fuelItem.m_itemData.m_shared.m_name;
+            if (player.GetInventory().HaveItem(fuel) || !NearbyStorage.AnyNearbyHas(player, fuel)) return;
+            NearbyStorage.PullOneToPlayer(player, fuel, __instance.transform.position);
         }
     }
 }
