@@ -78,7 +78,10 @@ public static class Program
                 break;
             case "build":
                 if (s_piece == null) throw new ArgumentException("select a piece first");
-                Console.WriteLine(s_player.PlacePiece(s_piece, At(a[1], a[2]), Quaternion.identity) ? "placed " + s_piece.name : "nothing placed");
+                // PlacePiece is false also when a patch placed the piece in the game's stead.
+                int before = Object.FindObjectsOfType<ZNetView>().Length;
+                s_player.PlacePiece(s_piece, At(a[1], a[2]), Quaternion.identity);
+                Console.WriteLine(Object.FindObjectsOfType<ZNetView>().Length > before ? "placed " + s_piece.name : "nothing placed");
                 break;
             case "recipe":
                 Recipe recipe = ObjectDB.instance.m_recipes.FirstOrDefault(r => r.m_item.name.Equals(a[1], StringComparison.OrdinalIgnoreCase));

@@ -1497,4 +1497,19 @@ namespace HeimLifeTweaks
             }
         }
     }
+
+    [HarmonyPatch(typeof(Player), "PlacePiece")]
+    internal static class HuntingGroundsPlacePiecePatch
+    {
+        /// <summary>
+        /// Places a spawner piece as a stamped marker chest and skips the game's placement. Runs
+        /// before the build-action context is raised, so the spawner's cost is checked against the
+        /// player's own inventory, which is the only place ConsumeSpawnerResources takes it from.
+        /// </summary>
+        [HarmonyPriority(Priority.First)]
+        private static bool Prefix(Player __instance, Piece piece, Vector3 pos, Quaternion rot)
+        {
+            return !HuntingGrounds.TryDirectPlace(__instance, piece, pos, rot, false);
+        }
+    }
 }

@@ -26,6 +26,7 @@ internal static class TestGame
         Directory.CreateDirectory(folder);
         File.WriteAllText(Path.Combine(folder, HeimLifeTweaksPlugin.PluginGuid + ".cfg"), cfg);
         Chainloader.LoadPlugins(typeof(HeimLifeTweaksPlugin).Assembly.Location);
+        UnityEngine.Random.InitState(1);
         Player player = StandInWorld.Create();
         Run(3f);
         return player;
