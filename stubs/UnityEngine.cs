@@ -232,7 +232,7 @@ namespace UnityEngine
                 foreach (object item in (IList)value) copy.Add(CopyValue(item, map));
                 return copy;
             }
-            if (!value.GetType().IsSerializable) return null;
+            if (!value.GetType().IsDefined(typeof(SerializableAttribute), false)) return null;
             object data = Activator.CreateInstance(value.GetType(), true);
             foreach (FieldInfo field in value.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public))
                 field.SetValue(data, CopyValue(field.GetValue(value), map));
