@@ -82,9 +82,7 @@ namespace UnityEngine
         }
 
         public Transform transform { get { return (Transform)Components[0]; } }
-        public GameObject gameObject { get { return this; } }
         public int layer { get; set; }
-        public bool activeSelf { get { return m_active; } }
 
         public bool activeInHierarchy
         {
@@ -369,7 +367,6 @@ namespace UnityEngine
     {
         public static float time { get; internal set; }
         public static float unscaledTime { get { return time; } }
-        public static float deltaTime { get; internal set; }
     }
 
     public enum KeyCode
@@ -402,7 +399,6 @@ namespace UnityEngine
     {
         public static void RunFrame(float deltaTime)
         {
-            Time.deltaTime = deltaTime;
             Time.time += deltaTime;
             Input.NextFrame();
             foreach (Behaviour behaviour in Object.FindObjectsOfType<Behaviour>())
