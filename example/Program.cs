@@ -60,10 +60,11 @@ public static class Program
                 break;
             case "put":
                 int number = Int(a[1]);
-                if (number < 1 || number > Chests().Count) throw new ArgumentException("no chest " + number);
+                List<Container> open = Chests();
+                if (number < 1 || number > open.Count) throw new ArgumentException("no chest " + number);
                 ItemDrop.ItemData stack = Item(a[2]).Clone();
                 stack.m_stack = Int(a[3]);
-                Console.WriteLine(Chests()[number - 1].GetInventory().AddItem(stack) ? "put " + a[3] + " " + a[2] + " into chest " + number : "error: the chest has no room");
+                Console.WriteLine(open[number - 1].GetInventory().AddItem(stack) ? "put " + a[3] + " " + a[2] + " into chest " + number : "error: the chest has no room");
                 break;
             case "fire":
                 Object.Instantiate(Prefab("fire_pit"), At(a[1], a[2]), Quaternion.identity);
