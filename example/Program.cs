@@ -20,13 +20,13 @@ public static class Program
         { "fuel", "fuel" }, { "move", "move X Z" }, { "wait", "wait SECONDS" }, { "reload", "reload" },
         { "inv", "inv" }, { "chests", "chests" }, { "pieces", "pieces" }, { "animals", "animals" },
     };
-    private static Player s_player;
-    private static Piece s_piece;
+    private static Player _player;
+    private static Piece _piece;
 
     public static void Main()
     {
         Chainloader.LoadPlugins(Path.Combine(AppContext.BaseDirectory, "HeimLifeTweaks.dll"));
-        s_player = StandInWorld.Create();
+        _player = StandInWorld.Create();
         Frames(1f);
         Console.WriteLine("Ready. Commands: " + string.Join(", ", Usage.Values));
         string line;
@@ -45,7 +45,7 @@ public static class Program
 
     private static void Run(string[] a)
     {
-        Inventory inventory = s_player.GetInventory();
+        Inventory inventory = _player.GetInventory();
         switch (a[0])
         {
             case "give":
@@ -71,48 +71,48 @@ public static class Program
                 Console.WriteLine("fire at " + At(a[1], a[2]));
                 break;
             case "select":
-                PieceTable table = s_player.m_buildPieces;
+                PieceTable table = _player.m_buildPieces;
                 table.m_selectedPiece = table.m_pieces.FindIndex(piece => piece.name.Equals(a[1], StringComparison.OrdinalIgnoreCase));
-                s_piece = table.GetSelectedPiece();
-                if (s_piece == null) throw new ArgumentException("no piece '" + a[1] + "' (see pieces)");
-                Console.WriteLine("selected " + s_piece.name + " (" + s_piece.m_name + "), cost " + Cost(s_piece.m_resources));
+                _piece = table.GetSelectedPiece();
+                if (_piece == null) throw new ArgumentException("no piece '" + a[1] + "' (see pieces)");
+                Console.WriteLine("selected " + _piece.name + " (" + _piece.m_name + "), cost " + Cost(_piece.m_resources));
                 break;
             case "build":
-                if (s_piece == null) throw new ArgumentException("select a piece first");
+                if (_piece == null) throw new ArgumentException("select a piece first");
                 // PlacePiece is false also when a patch placed the piece in the game's stead.
                 int before = Object.FindObjectsOfType<ZNetView>().Length;
-                s_player.PlacePiece(s_piece, At(a[1], a[2]), Quaternion.identity);
-                Console.WriteLine(Object.FindObjectsOfType<ZNetView>().Length > before ? "placed " + s_piece.name : "nothing placed");
+                _player.PlacePiece(_piece, At(a[1], a[2]), Quaternion.identity);
+                Console.WriteLine(Object.FindObjectsOfType<ZNetView>().Length > before ? "placed " + _piece.name : "nothing placed");
                 break;
             case "recipe":
                 Recipe recipe = ObjectDB.instance.m_recipes.FirstOrDefault(r => r.m_item.name.Equals(a[1], StringComparison.OrdinalIgnoreCase));
                 if (recipe == null) throw new ArgumentException("no recipe for '" + a[1] + "'");
                 InventoryGui.instance.m_selectedRecipe = recipe;
                 InventoryGui.instance.m_craftAmount = a.Length > 2 ? Int(a[2]) : 1;
-                s_piece = null;
+                _piece = null;
                 Console.WriteLine("recipe " + recipe.m_item.name + " x" + InventoryGui.instance.m_craftAmount + ", cost " + Cost(recipe.m_resources));
                 break;
             case "craft":
-                InventoryGui.instance.DoCrafting(s_player);
+                InventoryGui.instance.DoCrafting(_player);
                 break;
             case "need":
                 Recipe selected = InventoryGui.instance.m_selectedRecipe;
-                if (s_piece == null && selected == null) throw new ArgumentException("select a piece or a recipe first");
-                foreach (Piece.Requirement requirement in s_piece != null ? s_piece.m_resources : selected.m_resources)
-                    Console.WriteLine(s_piece != null ? InventoryGui.SetupRequirement(requirement, s_player, 0) : InventoryGui.SetupRequirement(requirement, s_player, 1, InventoryGui.instance.m_craftAmount));
+                if (_piece == null && selected == null) throw new ArgumentException("select a piece or a recipe first");
+                foreach (Piece.Requirement requirement in _piece != null ? _piece.m_resources : selected.m_resources)
+                    Console.WriteLine(_piece != null ? InventoryGui.SetupRequirement(requirement, _player, 0) : InventoryGui.SetupRequirement(requirement, _player, 1, InventoryGui.instance.m_craftAmount));
                 break;
             case "key":
                 Input.PressKey(Enum.Parse<KeyCode>(a[1], true));
                 break;
             case "fuel":
-                Fireplace fire = Object.FindObjectsOfType<Fireplace>().OrderBy(f => (f.transform.position - s_player.transform.position).sqrMagnitude).FirstOrDefault();
+                Fireplace fire = Object.FindObjectsOfType<Fireplace>().OrderBy(f => (f.transform.position - _player.transform.position).sqrMagnitude).FirstOrDefault();
                 if (fire == null) throw new ArgumentException("no fire (see fire X Z)");
-                fire.Interact(s_player, false, false);
+                fire.Interact(_player, false, false);
                 Console.WriteLine("fire fuel " + fire.GetFuel().ToString(CultureInfo.InvariantCulture) + "/" + fire.m_maxFuel.ToString(CultureInfo.InvariantCulture));
                 break;
             case "move":
-                s_player.transform.position = At(a[1], a[2]);
-                Console.WriteLine("player at " + s_player.transform.position);
+                _player.transform.position = At(a[1], a[2]);
+                Console.WriteLine("player at " + _player.transform.position);
                 break;
             case "wait":
                 Frames(float.Parse(a[1], CultureInfo.InvariantCulture));
@@ -131,7 +131,7 @@ public static class Program
                     Console.WriteLine("chest " + (i + 1) + " at " + chests[i].transform.position + ": " + Items(chests[i].GetInventory()));
                 break;
             case "pieces":
-                foreach (GameObject piece in s_player.m_buildPieces.m_pieces)
+                foreach (GameObject piece in _player.m_buildPieces.m_pieces)
                     Console.WriteLine(piece.name + " (" + piece.GetComponent<Piece>().m_name + "): " + Cost(piece.GetComponent<Piece>().m_resources));
                 break;
             case "animals":

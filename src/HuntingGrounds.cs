@@ -1502,14 +1502,17 @@ namespace HeimLifeTweaks
     internal static class HuntingGroundsPlacePiecePatch
     {
         /// <summary>
-        /// Places a spawner piece as a stamped marker chest and skips the game's placement. Runs
-        /// before the build-action context is raised, so the spawner's cost is checked against the
-        /// player's own inventory, which is the only place ConsumeSpawnerResources takes it from.
+        /// Places a spawner piece as a stamped marker chest and never lets the game place it, even
+        /// when TryDirectPlace refuses: the game would count chest stock, place the bare template and
+        /// take the cost. Runs before the build-action context is raised, so the spawner's cost is
+        /// checked against the player's own inventory, the only place ConsumeSpawnerResources takes it from.
         /// </summary>
         [HarmonyPriority(Priority.First)]
         private static bool Prefix(Player __instance, Piece piece, Vector3 pos, Quaternion rot)
         {
-            return !HuntingGrounds.TryDirectPlace(__instance, piece, pos, rot, false);
+            if (string.IsNullOrEmpty(HuntingGrounds.GetSpeciesForPiece(piece))) return true;
+            HuntingGrounds.TryDirectPlace(__instance, piece, pos, rot, false);
+            return false;
         }
     }
 }

@@ -12,8 +12,8 @@ namespace UnityEngine
 {
     public class Object
     {
-        private static int s_nextId;
-        private readonly int m_instanceId = ++s_nextId;
+        private static int _nextId;
+        private readonly int m_instanceId = ++_nextId;
         internal bool m_destroyed;
 
         public virtual string name { get; set; }
@@ -408,10 +408,10 @@ namespace UnityEngine
 
     public static class Random
     {
-        private static System.Random s_random = new System.Random();
+        private static System.Random _random = new System.Random();
 
-        public static void InitState(int seed) { s_random = new System.Random(seed); }
-        public static float value { get { return (float)s_random.NextDouble(); } }
+        public static void InitState(int seed) { _random = new System.Random(seed); }
+        public static float value { get { return (float)_random.NextDouble(); } }
         public static float Range(float min, float max) { return min + (max - min) * value; }
     }
 

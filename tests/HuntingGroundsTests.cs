@@ -85,17 +85,23 @@ public class HuntingGroundsTests
         Assert.Equal(4, Animals.Length);
     }
 
-    [Fact]
-    public void WithoutTheTrophyNothingIsPlacedAndNothingTaken()
+    [Theory]
+    [InlineData("trophy nowhere")]
+    [InlineData("trophy only in a nearby chest")]
+    public void WithoutTheTrophyNothingIsPlacedAndNothingTaken(string case_)
     {
         Player player = TestGame.Start();
+        Container chest = case_ == "trophy nowhere" ? null : TestGame.Chest(3f, 3f, "TrophyDeer", 1);
         TestGame.Give(player, "Wood", 10);
         TestGame.Give(player, "Stone", 10);
         GameObject spawner = player.m_buildPieces.m_pieces.First(p => p.name == HuntingGrounds.DeerSpawnerPrefabName);
 
         Assert.False(player.PlacePiece(spawner.GetComponent<Piece>(), MarkerAt, Quaternion.identity));
-        Assert.Empty(Object.FindObjectsOfType<Container>());
-        Assert.Equal(20, player.GetInventory().GetAllItems().Sum(i => i.m_stack));
+        Assert.Empty(Object.FindObjectsOfType<HuntingGroundSpawner>());
+        Assert.Equal(chest == null ? 0 : 1, Object.FindObjectsOfType<Container>().Length);
+        Assert.Equal(10, TestGame.Count(player.GetInventory(), "Wood"));
+        Assert.Equal(10, TestGame.Count(player.GetInventory(), "Stone"));
+        if (chest != null) Assert.Equal(1, TestGame.Count(chest.GetInventory(), "TrophyDeer"));
     }
 
     [Theory]
