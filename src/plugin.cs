@@ -862,12 +862,13 @@ namespace HeimLifeTweaks
     {
         /// <summary>
         /// A player without the fuel item gets one unit from a nearby chest, which the game's
-        /// Interact then puts into the fire as usual.
+        /// Interact then puts into the fire as usual. A full fire takes none, so nothing is pulled.
         /// </summary>
         private static void Prefix(Fireplace __instance, Humanoid user)
         {
             Player player = user as Player;
             if (player == null || __instance.m_fuelItem == null) return;
+            if (__instance.GetFuel() > __instance.m_maxFuel - 1f) return;
             string fuel = __instance.m_fuelItem.m_itemData.m_shared.m_name;
             if (player.GetInventory().HaveItem(fuel) || !NearbyStorage.AnyNearbyHas(player, fuel)) return;
             NearbyStorage.PullOneToPlayer(player, fuel, __instance.transform.position);

@@ -93,22 +93,25 @@ public class AutoSortAndFuelTests
     }
 
     [Theory]
-    [InlineData("own fuel", 2, 1f, 4)]
-    [InlineData("no fuel anywhere", 0, 0f, 0)]
-    [InlineData("inventory full", 0, 0f, 4)]
-    public void FireFuelRules(string case_, int carried, float fuel, int inChest)
+    [InlineData("own fuel", 2, 1, 4, "Added Wood to the fire")]
+    [InlineData("no fuel anywhere", 0, 0, 0, "You have no Wood")]
+    [InlineData("inventory full", 0, 0, 4, "You have no Wood")]
+    [InlineData("fire full", 0, 0, 4, "The fire is full")]
+    public void FireFuelRules(string case_, int carried, int added, int inChest, string message)
     {
         Player player = TestGame.Start();
         if (carried > 0) TestGame.Give(player, "Wood", carried);
         if (case_ == "inventory full") Assert.True(player.GetInventory().AddItem(TestGame.Item("Stone", 32 * 50)));
         Container chest = TestGame.Chest(3f, 0f, inChest > 0 ? "Wood" : null, inChest);
         Fireplace fire = TestGame.Place("fire_pit", 2f, 0f).GetComponent<Fireplace>();
+        float before = case_ == "fire full" ? fire.m_maxFuel : 0f;
+        fire.GetComponent<ZNetView>().GetZDO().Set("fuel", before);
         TestGame.Run(1f);
 
-        Assert.Equal(fuel > 0f, fire.Interact(player, false, false));
-        Assert.Equal(fuel, fire.GetFuel());
+        Assert.Equal(added > 0, fire.Interact(player, false, false));
+        Assert.Equal(before + added, fire.GetFuel());
         Assert.Equal(inChest, TestGame.Count(chest.GetInventory(), "Wood"));
-        Assert.Equal(carried - (int)fuel, TestGame.Count(player.GetInventory(), "Wood"));
-        if (fuel == 0f) Assert.Equal("You have no Wood", player.LastMessage);
+        Assert.Equal(carried - added, TestGame.Count(player.GetInventory(), "Wood"));
+        Assert.Equal(message, player.LastMessage);
     }
 }
