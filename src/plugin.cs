@@ -134,6 +134,9 @@ namespace HeimLifeTweaks
         internal static void RegisterContainer(Container container)
         {
             if (container == null) return;
+            // Destroyed containers compare equal to null; they are dropped here so the set does
+            // not grow with every zone that loads and unloads.
+            RegisteredContainers.RemoveWhere((Container registered) => registered == null);
             RegisteredContainers.Add(container);
             // Setting the time far in the past forces the next lookup to rescan, so a newly woken
             // container is seen at once.
@@ -706,8 +709,8 @@ namespace HeimLifeTweaks
     {
         private static void Postfix(Container __instance)
         {
-            // Containers are only ever added to the set. Destroyed Unity objects compare equal to
-            // null and are skipped in GetNearbyContainers.
+            // Destroyed Unity objects compare equal to null. They are skipped in
+            // GetNearbyContainers and dropped from the set at the next registration.
             if (__instance != null) NearbyStorage.RegisterContainer(__instance);
         }
     }

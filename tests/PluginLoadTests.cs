@@ -1,5 +1,6 @@
 using HeimLifeTweaks;
 using Xunit;
+using Object = UnityEngine.Object;
 
 public class PluginLoadTests
 {
@@ -15,5 +16,9 @@ public class PluginLoadTests
         Assert.True(HeimLifeTweaksPlugin.BuildFromChestsEnabled.Value);
         Assert.Contains(near, NearbyStorage.RegisteredContainers);
         Assert.Equal(new[] { near }, NearbyStorage.GetNearbyContainers(player.transform.position));
+
+        Object.DestroyImmediate(far.gameObject);
+        TestGame.Chest(-3f, 0f);
+        Assert.DoesNotContain(far, NearbyStorage.RegisteredContainers);
     }
 }
