@@ -359,12 +359,6 @@ namespace HeimLifeTweaks
             int amount = 1;
             try
             {
-                FieldInfo qualityField = AccessTools.Field(typeof(InventoryGui), "m_selectedRecipe");
-                quality = 1;
-            }
-            catch { }
-            try
-            {
                 FieldInfo amountField = AccessTools.Field(typeof(InventoryGui), "m_craftAmount");
                 if (amountField != null)
                 {
