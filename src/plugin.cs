@@ -633,10 +633,10 @@ namespace HeimLifeTweaks
             Inventory playerInventory = player.GetInventory();
             if (playerInventory == null) return false;
             // The unit has already been removed from a chest and saved when this returns.
-            ItemDrop.ItemData prefab = FindAndTakeOne(player, name, center);
-            if (prefab == null) return false;
+            ItemDrop.ItemData unit = FindAndTakeOne(player, name, center);
+            if (unit == null) return false;
             bool added = false;
-            try { added = playerInventory.AddItem(prefab); }
+            try { added = playerInventory.AddItem(unit); }
             catch
             {
                 try
@@ -644,7 +644,7 @@ namespace HeimLifeTweaks
                     MethodInfo method = AccessTools.Method(typeof(Inventory), "AddItem", new Type[] { typeof(ItemDrop.ItemData) });
                     if (method != null)
                     {
-                        object ok = method.Invoke(playerInventory, new object[] { prefab });
+                        object ok = method.Invoke(playerInventory, new object[] { unit });
                         added = method.ReturnType == typeof(bool) ? Convert.ToBoolean(ok) : true;
                     }
                 }
@@ -664,7 +664,7 @@ namespace HeimLifeTweaks
                 {
                     // Returns false even when the item is put back, since the player did not
                     // receive it. It goes to the nearest chest that accepts it.
-                    if (inv.AddItem(prefab)) { SaveContainer(containers[i]); return false; }
+                    if (inv.AddItem(unit)) { SaveContainer(containers[i]); return false; }
                 }
                 catch { }
             }
@@ -684,14 +684,14 @@ namespace HeimLifeTweaks
                 try { item = inventory.GetItem(name, -1, false); } catch { }
                 if (item == null) continue;
 
-                ItemDrop.ItemData prefab = null;
+                ItemDrop.ItemData unit = null;
                 // Cloned before removal, because removing the last unit may drop the original item
                 // object.
-                try { prefab = item.Clone(); prefab.m_stack = 1; } catch { }
+                try { unit = item.Clone(); unit.m_stack = 1; } catch { }
                 if (RemoveItems(inventory, name, 1, -1, true))
                 {
                     SaveContainer(container);
-                    return prefab;
+                    return unit;
                 }
             }
             return null;
